@@ -33,12 +33,12 @@ public sealed class ClockSyncServer
         var resp = new TimeSyncResponse(
             MsgId: Guid.NewGuid().ToString(),
             InReplyTo: req.MsgId,
-            Src: "pc",
-            TsPcSendNs: t3,
+            DeviceId: "pc",
+            T1LocalNs: t3,
             Round: req.Round,
             TsSentNs: req.TsSentNs,
-            TsReceivedNs: t2PcNs,
-            TsResponseSentNs: t3);
+            T2PcNs: t2PcNs,
+            T3PcNs: t3);
         // async void handler: a send failure is swallowed so it cannot crash the process; the
         // phone simply gets no reply for that round.
         try { await _client.SendAsync(resp); } catch { }
