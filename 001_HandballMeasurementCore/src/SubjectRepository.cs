@@ -14,7 +14,7 @@ public sealed class SubjectRepository
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "HandballMeasurement", "subjects.json");
 
-    public string FilePath { get; }
+    public string FilePath { get; set; }
 
     public List<Subject> Subjects { get; private set; } = new();
 

@@ -113,6 +113,9 @@ public sealed class KeyValueEditor : UserControl
         if (values is null) return;
         foreach (var kv in values)
             _grid.Rows.Add(kv.Key, kv.Value);
+        // Mono's grid leaves the editor of the cleared new row on row 0, and committing it would
+        // blank the first key; it is discarded instead.
+        _grid.CancelEdit();
     }
 
     public void Clear()

@@ -86,9 +86,11 @@ public sealed class BallSensorTab : UserControl
         tlp.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
         tlp.RowStyles.Add(new RowStyle(SizeType.AutoSize));
 
+        // The rows inside the auto-sized group boxes dock to the top: Mono sizes a group box by its
+        // children's bounds, so a filling child would keep it growing and hide the device list.
         var topRow = new FlowLayoutPanel
         {
-            Dock = DockStyle.Fill,
+            Dock = DockStyle.Top,
             AutoSize = true,
             FlowDirection = FlowDirection.LeftToRight,
             WrapContents = false,
@@ -175,7 +177,7 @@ public sealed class BallSensorTab : UserControl
         };
         var idInner = new TableLayoutPanel
         {
-            Dock = DockStyle.Fill,
+            Dock = DockStyle.Top,
             AutoSize = true,
             ColumnCount = 1,
             RowCount = 2,

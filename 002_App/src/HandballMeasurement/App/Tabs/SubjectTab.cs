@@ -136,12 +136,12 @@ public sealed class SubjectTab : UserControl
         _categoryBox.Items.AddRange(new object[]
         {
             (SubjectCategory.Unspecified, "未指定"),
-            (SubjectCategory.Elementary, "小学生"),
-            (SubjectCategory.JuniorHigh, "中学生"),
+            (SubjectCategory.ElementarySchool, "小学生"),
+            (SubjectCategory.MiddleSchool, "中学生"),
             (SubjectCategory.HighSchool, "高校生"),
-            (SubjectCategory.University, "大学生"),
-            (SubjectCategory.Pro, "プロ選手"),
-            (SubjectCategory.Amateur, "社会人アマチュア"),
+            (SubjectCategory.UniversityStudent, "大学生"),
+            (SubjectCategory.ProAthlete, "プロ選手"),
+            (SubjectCategory.AmateurAdult, "社会人アマチュア"),
         });
         // Items are (category, label) tuples: the label is displayed, and Item1 is read back in
         // OnAddOrUpdate and FindCategoryIndex.
@@ -269,12 +269,12 @@ public sealed class SubjectTab : UserControl
 
     private static string CategoryLabel(SubjectCategory c) => c switch
     {
-        SubjectCategory.Elementary => "小学生",
-        SubjectCategory.JuniorHigh => "中学生",
+        SubjectCategory.ElementarySchool => "小学生",
+        SubjectCategory.MiddleSchool => "中学生",
         SubjectCategory.HighSchool => "高校生",
-        SubjectCategory.University => "大学生",
-        SubjectCategory.Pro => "プロ選手",
-        SubjectCategory.Amateur => "社会人アマチュア",
+        SubjectCategory.UniversityStudent => "大学生",
+        SubjectCategory.ProAthlete => "プロ選手",
+        SubjectCategory.AmateurAdult => "社会人アマチュア",
         _ => "",
     };
 
@@ -482,6 +482,8 @@ public sealed class SubjectTab : UserControl
         // see the loaded list. Nothing changes if Load throws, because Load runs before the Clear.
         _state.Subjects.Subjects.Clear();
         foreach (var s in repo.Subjects) _state.Subjects.Subjects.Add(s);
+        // Later saves and the path label follow the file that was loaded.
+        _state.Subjects.FilePath = path;
         RebindList();
         _state.RaiseSubjectsChanged();
     }
