@@ -37,7 +37,8 @@ public class AppStateTests
         }, lines.Take(5));
         Assert.Equal($"{frames[9].ReceivedAtPcNs},\"9,\"\"x\"\",9.8\"", lines.Last());
         Assert.True(frames[0].ReceivedAtPcNs < frames[9].ReceivedAtPcNs);
-        Assert.Equal(("ball-A", SensorA), (UserSettings.Load(settingsPath).LastSensorIdentifier, UserSettings.Load(settingsPath).LastSensorAddress));
+        var saved = UserSettings.Load(settingsPath);
+        Assert.Equal(("ball-A", SensorA), (saved.LastSensorIdentifier, saved.LastSensorAddress));
     }
 
     [Fact]

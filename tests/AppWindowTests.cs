@@ -67,7 +67,7 @@ public class AppWindowTests
                 Button(tab, button).PerformClick();
                 Assert.StartsWith(expected, message.Text);
             }
-            Assert.Equal(2, new SubjectRepository(settings.SubjectsPath).Also(r => r.Load()).Subjects.Count);
+            Assert.Equal(2, Program.CreateState(settings.FilePath).Subjects.Subjects.Count);
 
             list.Items[1].Selected = true;
             Assert.Equal(("A", true, "left-handed"), (id.Text, id.ReadOnly, notes.Text));

@@ -109,12 +109,6 @@ internal static class TestSupport
 
     public static Button Button(Control root, string text) => All(root).OfType<Button>().Single(b => b.Text == text);
 
-    public static T Also<T>(this T value, Action<T> action)
-    {
-        action(value);
-        return value;
-    }
-
     public static T Field<T>(object owner, string name) =>
         (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(owner)!;
 }

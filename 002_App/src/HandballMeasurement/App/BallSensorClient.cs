@@ -18,7 +18,7 @@ public sealed class BallSensorClient : IAsyncDisposable
 {
     private readonly ulong _address;
     private readonly string _displayName;
-    private readonly CancellationTokenSource _disposing = new();
+    private volatile bool _disposing;
     private StreamSocket? _socket;
     private Task? _reading;
 
@@ -88,14 +88,14 @@ public sealed class BallSensorClient : IAsyncDisposable
         }
 
         // Disposing ends the reading on purpose; only an end or failure of the stream is reported.
-        if (_disposing.IsCancellationRequested) return;
+        if (_disposing) return;
         Log?.Invoke(this, $"{_displayName} disconnected: {reason}");
         Disconnected?.Invoke(this, EventArgs.Empty);
     }
 
     public async ValueTask DisposeAsync()
     {
-        _disposing.Cancel();
+        _disposing = true;
         _socket?.Dispose();
         if (_reading is not null) await _reading.ConfigureAwait(false);
     }

@@ -57,8 +57,7 @@ public sealed class MeasurementWriter : IDisposable
     {
         lock (_lock)
         {
-            _writer?.Dispose();
-            _writer = null;
+            Dispose();
             if (_rows > 0) return TargetPath;
             File.Delete(TargetPath);
             return null;
