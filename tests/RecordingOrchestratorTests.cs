@@ -6,7 +6,7 @@ namespace HandballMeasurement.Tests;
 public class RecordingOrchestratorTests
 {
     [Fact]
-    public async Task Every_command_reaches_each_connected_client_despite_a_failing_one()
+    public async Task Every_command_reaches_each_connected_client_and_reports_a_failing_one()
     {
         var first = new RecordingPhoneClient();
         var failing = new RecordingPhoneClient(throws: true);
@@ -14,13 +14,20 @@ public class RecordingOrchestratorTests
         var offline = new RecordingPhoneClient(isConnected: false);
         var orchestrator = new RecordingOrchestrator(() => new[] { first, failing, second, offline });
 
-        await orchestrator.StartAsync("s1", annotation: "  ");
-        await orchestrator.StopAsync("s1");
-        await orchestrator.IdentifyAsync("ph", label: " left ");
-        await orchestrator.TimingAsync("toss", 250);
-        await orchestrator.ConfigureCaptureAsync(Preset.For1080p(240));
-        await orchestrator.DiscoverAsync();
-        await orchestrator.HeartbeatAsync(9);
+        foreach (var command in new Func<Task>[]
+                 {
+                     () => orchestrator.StartAsync("s1", annotation: "  "),
+                     () => orchestrator.StopAsync("s1"),
+                     () => orchestrator.IdentifyAsync("ph", label: " left "),
+                     () => orchestrator.TimingAsync("toss", 250),
+                     () => orchestrator.ConfigureCaptureAsync(Preset.For1080p(240)),
+                     () => orchestrator.DiscoverAsync(),
+                     () => orchestrator.HeartbeatAsync(9),
+                 })
+        {
+            var error = await Assert.ThrowsAsync<AggregateException>(command);
+            Assert.IsType<IOException>(error.InnerExceptions.Single());
+        }
 
         var expected = new[]
         {

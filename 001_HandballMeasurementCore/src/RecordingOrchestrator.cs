@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Runtime.Versioning;
 
 namespace HandballMeasurement.Core;
@@ -94,7 +95,8 @@ public sealed class RecordingOrchestrator
 
     /// <remarks>
     /// Sends to every client that reports <c>IsConnected</c>, at most
-    /// <see cref="MaxBroadcastParallelism"/> at a time.
+    /// <see cref="MaxBroadcastParallelism"/> at a time, then throws an
+    /// <see cref="AggregateException"/> of the sends that failed.
     /// </remarks>
     private async Task BroadcastAsync(Message message, CancellationToken ct)
     {
@@ -106,6 +108,7 @@ public sealed class RecordingOrchestrator
             return;
         }
 
+        var failures = new ConcurrentQueue<Exception>();
         // Cancelling ct stops scheduling further sends and makes this await throw
         // OperationCanceledException.
         await Parallel.ForEachAsync(
@@ -117,10 +120,16 @@ public sealed class RecordingOrchestrator
                 {
                     await client.SendAsync(message, innerCt);
                 }
-                catch
+                catch (Exception ex)
                 {
-                    // A failing client must not abort the broadcast to the others.
+                    // A failing client must not abort the broadcast to the others; its failure is
+                    // reported once all have been tried.
+                    failures.Enqueue(ex);
                 }
             });
+        if (!failures.IsEmpty)
+        {
+            throw new AggregateException(failures);
+        }
     }
 }
