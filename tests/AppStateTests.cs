@@ -89,5 +89,12 @@ public class AppStateTests
         Assert.Equal("K", Program.CreateState(settings.FilePath).Subjects.Subjects.Single().Id);
         Assert.Equal(SubjectRepository.DefaultPath, Program.CreateState(Path.Combine(dir, "missing.json")).Subjects.FilePath);
         Assert.Equal(SubjectRepository.DefaultPath, Program.CreateState(Path.Combine(dir, "corrupt.json")).Subjects.FilePath);
+
+        // An unreadable subjects file still starts, empty, and is not saved over.
+        File.WriteAllText(subjectsPath, "[{\"Id\":\"K\"");
+        var subjects = Program.CreateState(settings.FilePath).Subjects;
+        Assert.Empty(subjects.Subjects);
+        Assert.Throws<IOException>(subjects.Save);
+        Assert.Equal("[{\"Id\":\"K\"", File.ReadAllText(subjectsPath));
     }
 }

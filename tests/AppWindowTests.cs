@@ -81,10 +81,17 @@ public class AppWindowTests
             // What 読み込み… does once its dialog gives a file: the list and later saves follow it.
             var other = Path.Combine(dir, "other.json");
             File.WriteAllText(other, "[{\"Id\":\"K\"}]");
-            tab.GetType().GetMethod("ReloadFrom", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(tab, new object[] { other });
+            var reloadFrom = tab.GetType().GetMethod("ReloadFrom", BindingFlags.NonPublic | BindingFlags.Instance)!;
+            reloadFrom.Invoke(tab, new object[] { other });
             Assert.Equal(new[] { "K" }, list.Items.Cast<ListViewItem>().Select(i => i.Text));
             Button(tab, "新規追加").PerformClick();
             Assert.Contains("\"B\"", File.ReadAllText(other));
+
+            // A corrupt file is not taken: the error reaches 読み込み…'s error box and nothing changes.
+            var corrupt = Path.Combine(dir, "corrupt.json");
+            File.WriteAllText(corrupt, "[{");
+            Assert.Throws<TargetInvocationException>(() => reloadFrom.Invoke(tab, new object[] { corrupt }));
+            Assert.Equal(new[] { "B", "K" }, list.Items.Cast<ListViewItem>().Select(i => i.Text));
         });
 
         var a = Program.CreateState(settings.FilePath).Subjects.Find("A")!;

@@ -1,3 +1,4 @@
+using System.Text.Json;
 using HandballMeasurement.Core;
 using Xunit;
 
@@ -41,18 +42,28 @@ public class SubjectRepositoryTests
     }
 
     [Fact]
-    public void A_missing_null_or_corrupt_file_loads_as_empty()
+    public void A_missing_or_null_file_loads_as_empty_and_a_corrupt_one_throws_and_is_kept()
     {
         var dir = TestSupport.NewTempDir();
         File.WriteAllText(Path.Combine(dir, "null.json"), "null");
         File.WriteAllText(Path.Combine(dir, "corrupt.json"), "[{\"Id\":");
 
-        foreach (var name in new[] { "missing.json", "null.json", "corrupt.json" })
+        foreach (var name in new[] { "missing.json", "null.json" })
         {
             var repo = new SubjectRepository(Path.Combine(dir, name));
             repo.Load();
             Assert.Empty(repo.Subjects);
         }
+
+        var corrupt = new SubjectRepository(Path.Combine(dir, "corrupt.json"));
+        Assert.ThrowsAny<JsonException>(corrupt.Load);
+        Assert.Empty(corrupt.Subjects);
+        corrupt.Upsert(new Subject { Id = "N" });
+        Assert.Throws<IOException>(corrupt.Save);
+        Assert.Equal("[{\"Id\":", File.ReadAllText(corrupt.FilePath));
+        corrupt.FilePath = Path.Combine(dir, "elsewhere.json");
+        corrupt.Save();
+        Assert.Contains("\"N\"", File.ReadAllText(corrupt.FilePath));
     }
 
     [Fact]

@@ -18,6 +18,9 @@ public sealed class SubjectRepository
 
     public List<Subject> Subjects { get; private set; } = new();
 
+    // The file that Load could not read; Save keeps it rather than overwrite it.
+    private string? _unreadablePath;
+
     private static readonly JsonSerializerOptions Options = new()
     {
         WriteIndented = true,
@@ -38,16 +41,25 @@ public sealed class SubjectRepository
             var json = File.ReadAllText(FilePath);
             // A JSON "null" file yields null here and is treated as an empty catalog.
             Subjects = JsonSerializer.Deserialize<List<Subject>>(json, Options) ?? new List<Subject>();
+            _unreadablePath = null;
         }
         catch
         {
-            // Corrupt/garbage file — run with an empty catalog rather than crash the app.
+            // Corrupt/garbage file — the catalog is empty and the caller gets the error. The file
+            // is kept: Save does not overwrite it (and then its .bak) with the empty catalog.
             Subjects = new List<Subject>();
+            _unreadablePath = FilePath;
+            throw;
         }
     }
 
     public void Save()
     {
+        if (FilePath == _unreadablePath)
+        {
+            throw new IOException($"{FilePath} could not be read, so it is not overwritten.");
+        }
+
         Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
         // The full file is written to .tmp first, so a crash mid-write leaves the previous file
         // intact.
