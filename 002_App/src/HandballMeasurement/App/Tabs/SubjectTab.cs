@@ -430,11 +430,11 @@ public sealed class SubjectTab : UserControl
         if (dlg.ShowDialog(this) != DialogResult.OK) return;
         try
         {
-            // The new path is written to settings before the file is read. If reading throws, the
-            // error box is shown, but the path has already been saved.
+            // The file is read before its path is written to settings. If reading throws, the
+            // error box is shown and the settings keep the previous path.
+            ReloadFrom(dlg.FileName);
             _state.Settings.SubjectsPath = dlg.FileName;
             _state.Settings.Save();
-            ReloadFrom(dlg.FileName);
             UpdatePathLabel();
             Log?.Invoke(this, $"subjects loaded from {dlg.FileName}");
         }
