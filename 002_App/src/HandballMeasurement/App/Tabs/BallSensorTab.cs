@@ -213,8 +213,14 @@ public sealed class BallSensorTab : UserControl
             RunOnUi(() => RemoveRow(id));
         _state.SensorScanner.EnumerationCompleted += (_, _) =>
             RunOnUi(UpdateStatusLabel);
+        // The watcher can also stop or abort on its own; the toggle then offers a new scan.
         _state.SensorScanner.Stopped += (_, _) =>
-            RunOnUi(UpdateStatusLabel);
+            RunOnUi(() =>
+            {
+                if (_state.SensorScanner.Status is not (DeviceWatcherStatus.Started or DeviceWatcherStatus.EnumerationCompleted))
+                    _scanToggleBtn.Text = "スキャン開始";
+                UpdateStatusLabel();
+            });
     }
 
     private void ToggleScan()
