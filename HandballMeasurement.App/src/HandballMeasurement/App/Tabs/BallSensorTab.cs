@@ -351,7 +351,7 @@ public sealed class BallSensorTab : UserControl
         try
         {
             Log?.Invoke(this, $"[sensor] pairing {sel.Name} ({sel.AddressHex})…");
-            var result = await _state.SensorScanner.PairAsync(sel.DeviceId, default(CancellationToken));
+            var result = await _state.SensorScanner.PairAsync(sel.DeviceId);
             Log?.Invoke(this, $"[sensor] pair result: {result}");
             // AlreadyPaired is counted as success, so pairing a device that is already paired does
             // not show as a failure.
@@ -383,7 +383,7 @@ public sealed class BallSensorTab : UserControl
         _unpairBtn.Enabled = false;
         try
         {
-            var result = await _state.SensorScanner.UnpairAsync(sel.DeviceId, default(CancellationToken));
+            var result = await _state.SensorScanner.UnpairAsync(sel.DeviceId);
             Log?.Invoke(this, $"[sensor] unpair result: {result}");
         }
         catch (Exception ex)
@@ -413,7 +413,7 @@ public sealed class BallSensorTab : UserControl
         _connectBtn.Enabled = false;
         try
         {
-            var ok = await _state.ConnectSensorAsync(sel.BluetoothAddress, sel.Name, identifier, default(CancellationToken));
+            var ok = await _state.ConnectSensorAsync(sel.BluetoothAddress, sel.Name, identifier);
             Log?.Invoke(this, ok ? $"[sensor] connected: {sel.Name}" : $"[sensor] connect failed: {sel.Name}");
             if (!ok)
                 MessageBox.Show("センサーへの接続に失敗しました。ペアリング状態を確認してください。",
