@@ -116,7 +116,7 @@ public sealed class SubjectTab : UserControl
         form.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         // Eight auto-sized rows: six input fields, then the validation label (row 6), then the
         // button row (row 7).
-        for (int i = 0; i < 8; i++) form.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+        for (int i = 0; i < form.RowCount; i++) form.RowStyles.Add(new RowStyle(SizeType.AutoSize));
 
         _idBox.Width = 240;
         _notesBox.Width = 280;
