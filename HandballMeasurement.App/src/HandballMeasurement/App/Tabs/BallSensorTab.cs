@@ -333,10 +333,10 @@ public sealed class BallSensorTab : UserControl
         }
         else
         {
-            var nm = string.IsNullOrEmpty(_state.SensorIdentifier) ? "(識別子なし)" : _state.SensorIdentifier;
+            var identifier = string.IsNullOrEmpty(_state.SensorIdentifier) ? "(識別子なし)" : _state.SensorIdentifier;
             // X12 prints the address as 12 uppercase hex digits with leading zeros, giving the six
             // bytes of a Bluetooth address.
-            _connInfoLabel.Text = $"接続中: {_state.SensorDisplayName}  [{_state.SensorAddress:X12}]  識別子={nm}";
+            _connInfoLabel.Text = $"接続中: {_state.SensorDisplayName}  [{_state.SensorAddress:X12}]  識別子={identifier}";
             _connInfoLabel.ForeColor = Color.DarkGreen;
         }
         UpdateButtons();
